@@ -38,8 +38,7 @@ namespace at_transporte
                 // literal "Z", e.g. 2024-01-01T10:00:30Z for a call at 10:00:00.
                 string strTimeStamp = DateTime.UtcNow.AddSeconds(30).ToString("s") + "Z";
 
-                X509Certificate2 certificate = new X509Certificate2();
-                certificate.Import(CaminhoChavePublica);
+                X509Certificate2 certificate = new X509Certificate2(CaminhoChavePublica);
                 string rsaPublicKey = certificate.PublicKey.Key.ToXmlString(false);
                 // Generate key
                 RandomNumberGenerator rand = RandomNumberGenerator.Create();
@@ -150,10 +149,9 @@ namespace at_transporte
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(EnderecoWebService);
                 webRequest.Headers.Add("SOAPAction", pServiceAction);
 
-                X509Certificate2 cert = new X509Certificate2();
                 // The PFX password is needed to load the private key used for the TLS client
                 // authentication the service requires.
-                cert.Import(CaminhoCertificado, SenhaCertificado, X509KeyStorageFlags.DefaultKeySet);
+                X509Certificate2 cert = new X509Certificate2(CaminhoCertificado, SenhaCertificado, X509KeyStorageFlags.DefaultKeySet);
                 webRequest.ClientCertificates.Add(cert);
 
                 webRequest.Method = "POST";
