@@ -30,7 +30,7 @@ namespace tests
             var saida = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent;
             string dll = Path.Combine(saida.Parent.Parent.Parent.FullName, "stubs/ServicoAT/bin", saida.Name, "net10.0/ServicoAT.dll");
             servico = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" \"{Pasta}\" {porta} {Utilizador} {Senha} {ChavePFX}") { UseShellExecute = false, RedirectStandardOutput = true });
-            servico.OutputDataReceived += (s, e) => { lock (Linhas) Linhas.Add(e.Data); };
+            servico.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Linhas) Linhas.Add(e.Data); };
             servico.BeginOutputReadLine();
             Assert.True(SpinWait.SpinUntil(() => Linhas.Count > 0, 30000), "o serviço não arrancou");
 
