@@ -166,22 +166,19 @@ namespace at_transporte
 
                 //write soap file to request request stream
                 Stream requestStream = webRequest.GetRequestStream();
-                requestStream.Write(requestInBytes, 0, requestInBytes.Length);
-                requestStream.Close();
+                using (requestStream)
+                    requestStream.Write(requestInBytes, 0, requestInBytes.Length);
 
-                var httpResponse = (HttpWebResponse)webRequest.GetResponse();
-                requestStream = httpResponse.GetResponseStream();
-                StreamReader streamReader = new StreamReader(requestStream);
-
-                string result = streamReader.ReadToEnd();
-
-                // Close the streams.
-                streamReader.Close();
-                requestStream.Close();
-
-                httpResponse.Close();
-
-                return result;
+                // The streams and the response are closed even when a read fails.
+                using (var httpResponse = (HttpWebResponse)webRequest.GetResponse())
+                {
+                    requestStream = httpResponse.GetResponseStream();
+                    using (StreamReader streamReader = new StreamReader(requestStream))
+                    {
+                        string result = streamReader.ReadToEnd();
+                        return result;
+                    }
+                }
             }
             catch (WebException ex)
             {
