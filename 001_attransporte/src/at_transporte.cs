@@ -106,10 +106,7 @@ namespace at_transporte
             string strOutput = null;
             try
             {
-                string strSoapHeader = null;
-
-                strOutput = "";
-                strSoapHeader = "";
+                string strSoapHeader = "";
                 strSoapHeader += "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>";
                 strSoapHeader += "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:doc=\"https://servicos.portaldasfinancas.gov.pt/sgdtws/documentosTransporte/\">";
                 strSoapHeader += "<soapenv:Header>";
