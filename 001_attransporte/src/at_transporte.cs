@@ -155,26 +155,20 @@ namespace at_transporte
 
                 webRequest.ContentType = "text/xml; charset=utf-8";
                 webRequest.Accept = "text/xml";
-                string envelope = pSoapFile;
-                Byte[] requestInBytes = System.Text.Encoding.UTF8.GetBytes(envelope);
+                Byte[] requestInBytes = System.Text.Encoding.UTF8.GetBytes(pSoapFile);
                 // ContentLength is the UTF-8 byte count, not the string length, so non-ASCII
                 // characters in the body are counted correctly.
                 webRequest.ContentLength = requestInBytes.Length;
 
                 //write soap file to request request stream
-                Stream requestStream = webRequest.GetRequestStream();
-                using (requestStream)
+                using (Stream requestStream = webRequest.GetRequestStream())
                     requestStream.Write(requestInBytes, 0, requestInBytes.Length);
 
                 // The streams and the response are closed even when a read fails.
-                using (var httpResponse = (HttpWebResponse)webRequest.GetResponse())
+                using (WebResponse httpResponse = webRequest.GetResponse())
+                using (StreamReader streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    requestStream = httpResponse.GetResponseStream();
-                    using (StreamReader streamReader = new StreamReader(requestStream))
-                    {
-                        string result = streamReader.ReadToEnd();
-                        return result;
-                    }
+                    return streamReader.ReadToEnd();
                 }
             }
             catch (WebException ex)
